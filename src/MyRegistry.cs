@@ -1,6 +1,9 @@
 using System;
 using System.Runtime.InteropServices;
 
+// Strings reach coredll as UTF-16, as on the device.
+[module: DefaultCharSet(CharSet.Unicode)]
+
 namespace mTimeSync
 {
     /// <summary>
