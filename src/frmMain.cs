@@ -502,7 +502,7 @@ namespace mTimeSync
                 string stUnhash = myRegistration.UnHash(stRegistration);
 
                 int inCompare = String.Compare(myApp, 0, stUnhash, 0, myApp.Length, true, System.Globalization.CultureInfo.InvariantCulture);
-                if (inCompare != 0)
+                if (inCompare == 0)
                 {
                     lblThisSoftwareIs.Visible = false;
                     lblRegistered.Visible = false;

@@ -12,7 +12,7 @@ namespace mTimeSync
 	{
 		
 		public const string myApp = "mTimeSync";
-		public const string stAppKey = @"\Software\EvveRix.example\mTimeSync";
+		public const string stAppKey = @"\Software\EvveRix.co.uk\mTimeSync";
 		private MyRegistry myRegistry;
 		#region Form Controls
 		internal System.Windows.Forms.Label label10;
