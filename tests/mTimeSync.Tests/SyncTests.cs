@@ -12,9 +12,10 @@ namespace mTimeSync.Tests
             using (frmMain main = Ui.Main())
             {
                 var server = Ui.Serve(Ui.Reply);
-                Ui.Call(main, "btnSyncNow_Click");
+                string message = Ui.MessageOf(() => Ui.Call(main, "btnSyncNow_Click"));
                 server.Stop();
 
+                Assert.Null(message);
                 Assert.Equal("Waiting...", main.txtStatus.Text);
                 Assert.NotEqual("-", main.txtLastSync.Text);
             }
@@ -58,9 +59,10 @@ namespace mTimeSync.Tests
             {
                 var server = Ui.Serve(Ui.Reply);
                 Ui.Call(main, "btnStart_Click");
-                bool synced = Ui.Pump(() => main.txtLastSync.Text != "-", 10);
+                string message = Ui.MessageOf(() => Ui.Pump(() => main.txtLastSync.Text != "-", 10));
                 server.Stop();
-                Assert.True(synced);
+                Assert.Null(message);
+                Assert.NotEqual("-", main.txtLastSync.Text);
 
                 // Nothing listens now: a second sync within Sync Every would fail to connect.
                 Ui.Pump(() => false, 3);
