@@ -80,13 +80,9 @@ namespace mTimeSync.Tests
         public static frmMain Main()
         {
             var main = new frmMain("");
-            Activate(main);
+            // Form.Activated needs a window manager; raised here through the form's own OnActivated.
+            Call(main, "OnActivated", EventArgs.Empty);
             return main;
-        }
-
-        public static void Activate(Form form)
-        {
-            Call(form, "OnActivated", EventArgs.Empty);
         }
 
         /// <summary>Runs the action and closes the message box it shows; returns its text, or null for none.</summary>
