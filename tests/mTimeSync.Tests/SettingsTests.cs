@@ -54,10 +54,7 @@ namespace mTimeSync.Tests
         public void TheTrialCountsDownAndThenDisablesSyncing(int daysAgo, string left, bool enabled)
         {
             Ui.NewRegistry(true);
-            var reg = new MyRegistry();
-            uint key = reg.CreateKey("HKCR", frmMain.stRegKey);
-            reg.WriteString(key, "Date", "REG_SZ", new MyRegistration().Hash(DateTime.Today.AddDays(-daysAgo).ToShortDateString()));
-            reg.CloseKey(key);
+            Ui.Write("HKCR", frmMain.stRegKey, "Date", new MyRegistration().Hash(DateTime.Today.AddDays(-daysAgo).ToShortDateString()));
 
             using (frmMain main = Ui.Main())
             {
@@ -71,10 +68,7 @@ namespace mTimeSync.Tests
         public void AWrongRegistrationValueLeavesTheProgramUnregistered()
         {
             Ui.NewRegistry(true);
-            var reg = new MyRegistry();
-            uint key = reg.OpenKey("HKLM", frmMain.stAppKey);
-            reg.WriteString(key, "Registration", "REG_SZ", new MyRegistration().Hash("notTheAppName"));
-            reg.CloseKey(key);
+            Ui.Write("HKLM", frmMain.stAppKey, "Registration", new MyRegistration().Hash("notTheAppName"));
 
             using (frmMain main = Ui.Main())
             {

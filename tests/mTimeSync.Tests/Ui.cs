@@ -67,6 +67,14 @@ namespace mTimeSync.Tests
             reg.CloseKey(key);
         }
 
+        public static void Write(string root, string subKey, string value, string text)
+        {
+            var reg = new MyRegistry();
+            uint key = reg.CreateKey(root, subKey);
+            reg.WriteString(key, value, "REG_SZ", text);
+            reg.CloseKey(key);
+        }
+
         public static string Read(string root, string subKey, string value)
         {
             var reg = new MyRegistry();
