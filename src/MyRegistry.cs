@@ -189,7 +189,7 @@ namespace mTimeSync
         public int ReadDWord(uint hKey, string stValue)
         {
             //read value
-            int iLength = 1;
+            int iLength = 2;
             char[] cValue = new char[iLength];
             uint uiType = REG_DWORD;
             RegQueryValueEx(hKey, stValue, 0, ref uiType, cValue, ref iLength);

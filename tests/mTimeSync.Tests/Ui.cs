@@ -19,8 +19,8 @@ namespace mTimeSync.Tests
     /// </summary>
     internal static class Ui
     {
-        /// <summary>Under 256: the port is stored in one character and read back in one byte.</summary>
-        public const int Port = 213;
+        /// <summary>Above 1023, so serving it needs no root, and above 255, so it needs both bytes of its character.</summary>
+        public const int Port = 2113;
         public const string Reply = "\n61387 26-12-13 15:23:00 00 0 0   0.0 UTC *\n";
         public const string Format = ".......yy-MM-dd HH:mm:ss";
 
