@@ -271,6 +271,7 @@ namespace mTimeSync
 		{
 			uint ulKey = 0;
 			string stInput;
+			bool blnSaved = true;
 
 			ulKey = myRegistry.OpenKey("HKLM", stAppKey);
 			if(ulKey != 0)
@@ -280,15 +281,43 @@ namespace mTimeSync
 				// Each DWORD value is passed to WriteString as a one-character string whose char
 				// code is the number, e.g. 60 becomes the single char U+003C. Convert.ToChar
 				// throws for negative input, and Convert.ToInt32 throws on empty or non-numeric
-				// combo or port text, so any such field aborts the save partway through.
-				stInput = Convert.ToString(Convert.ToChar(Convert.ToInt32(cmbCheckEvery.Text)));
-				myRegistry.WriteString(ulKey, "CheckEvery", "REG_DWORD", stInput);
-				stInput = Convert.ToString(Convert.ToChar(Convert.ToInt32(cmbSyncEvery.Text)));
-				myRegistry.WriteString(ulKey, "SyncEvery", "REG_DWORD", stInput);
-				stInput = Convert.ToString(Convert.ToChar(Convert.ToInt32(cmbRetries.Text)));
-				myRegistry.WriteString(ulKey, "Retries", "REG_DWORD", stInput);
-				stInput = Convert.ToString(Convert.ToChar(Convert.ToInt32(txtPort.Text)));
-				myRegistry.WriteString(ulKey, "Port", "REG_DWORD", stInput);
+				// combo or port text; such a field keeps its stored value and the rest are saved.
+				try
+				{
+					stInput = Convert.ToString(Convert.ToChar(Convert.ToInt32(cmbCheckEvery.Text)));
+					myRegistry.WriteString(ulKey, "CheckEvery", "REG_DWORD", stInput);
+				}
+				catch
+				{
+					blnSaved = false;
+				}
+				try
+				{
+					stInput = Convert.ToString(Convert.ToChar(Convert.ToInt32(cmbSyncEvery.Text)));
+					myRegistry.WriteString(ulKey, "SyncEvery", "REG_DWORD", stInput);
+				}
+				catch
+				{
+					blnSaved = false;
+				}
+				try
+				{
+					stInput = Convert.ToString(Convert.ToChar(Convert.ToInt32(cmbRetries.Text)));
+					myRegistry.WriteString(ulKey, "Retries", "REG_DWORD", stInput);
+				}
+				catch
+				{
+					blnSaved = false;
+				}
+				try
+				{
+					stInput = Convert.ToString(Convert.ToChar(Convert.ToInt32(txtPort.Text)));
+					myRegistry.WriteString(ulKey, "Port", "REG_DWORD", stInput);
+				}
+				catch
+				{
+					blnSaved = false;
+				}
 				// Convert.ToInt32 on a bool gives 1 for checked and 0 for unchecked, which Load
 				// turns back into a bool with Convert.ToBoolean.
 				stInput = Convert.ToString(Convert.ToChar(Convert.ToInt32(chkStartSyncing.Checked)));
@@ -302,7 +331,8 @@ namespace mTimeSync
 			// CloseKey is reached even when OpenKey returned 0, so it must tolerate a zero handle.
 			myRegistry.CloseKey(ulKey);
 
-
+			if(!blnSaved)
+				MessageBox.Show("Invalid number. Some settings were not saved.");
 		}
 
 		private void frmOptions_Load(object sender, System.EventArgs e)

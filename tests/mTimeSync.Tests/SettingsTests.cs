@@ -103,6 +103,23 @@ namespace mTimeSync.Tests
         }
 
         [Fact]
+        public void ClosingOptionsWithANumberLeftEmptyKeepsItsOldValueAndSavesTheRest()
+        {
+            Ui.Install("127.0.0.1", Ui.Format, 5, 60, 3);
+            var options = new frmOptions();
+            options.Show();
+            options.cmbRetries.Text = "";
+            options.txtPort.Text = "2114";
+            Assert.Equal("Invalid number. Some settings were not saved.", Ui.MessageOf(options.Close));
+
+            using (frmMain main = Ui.Main())
+            {
+                Assert.Equal("3", main.txtRetries.Text);
+                Assert.Equal("2114", main.txtPort.Text);
+            }
+        }
+
+        [Fact]
         public void TestNtpShowsTheServersReplyOrTheFailure()
         {
             Ui.Install("127.0.0.1", Ui.Format, 5, 60, 3);
