@@ -184,12 +184,13 @@ namespace mTimeSync
 
         /// <summary>
         /// Returns the first UTF-16 unit of the data as an int. The buffer starts zeroed, so a
-        /// failed read returns 0.
+        /// failed read returns 0. It has room for a four-byte DWORD as well as the two bytes
+        /// that WriteString stores for one character.
         /// </summary>
         public int ReadDWord(uint hKey, string stValue)
         {
             //read value
-            int iLength = 2;
+            int iLength = 4;
             char[] cValue = new char[iLength];
             uint uiType = REG_DWORD;
             RegQueryValueEx(hKey, stValue, 0, ref uiType, cValue, ref iLength);
