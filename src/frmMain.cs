@@ -684,12 +684,13 @@ namespace mTimeSync
             {
                 txtStatus.Text = "Connecting to " + this.txtPrimaryNTP.Text + " (" + Convert.ToString(inRetry) + ")...";
                 daLastAttemptedSync = System.DateTime.Now;
-                tcpc.Connect(this.txtPrimaryNTP.Text, System.Convert.ToInt16(this.txtPort.Text));
+                tcpc.Connect(this.txtPrimaryNTP.Text, System.Convert.ToInt32(this.txtPort.Text));
                 connected = true;
             }
             catch
             {
                 connected = false;
+                tcpc.Close();
                 txtStatus.Text = "Failed to connect (attempt " + Convert.ToString(inRetry) + ")";
             }
 
@@ -697,16 +698,20 @@ namespace mTimeSync
             {
                 try
                 {
-                    // Read from time server
+                    // Read from time server, whose reply may come in parts, until it closes or 64 bytes are in
                     NetworkStream tcps = tcpc.GetStream();
-                    tcps.Read(szRead, 0, Convert.ToInt16(64));
-                    stDate = System.Text.Encoding.ASCII.GetString(szRead, 0, 64);
+                    int inRead = 0, inCount;
+                    while (inRead < 64 && (inCount = tcps.Read(szRead, inRead, 64 - inRead)) > 0)
+                        inRead += inCount;
+                    stDate = System.Text.Encoding.ASCII.GetString(szRead, 0, inRead);
                     tcpc.Close();
                     readResult = true;
                 }
                 catch
                 {
                     readResult = false;
+                    tcpc.Close();
+                    inRetry++;
                     txtStatus.Text = "Failed to read data from time server...";
                 }
             }

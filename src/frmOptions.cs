@@ -376,14 +376,14 @@ namespace mTimeSync
 
 			try
 			{
-				// Convert.ToInt16 only accepts ports up to 32767; a larger or empty port lands in
-				// the catch and is reported as a failed connection.
-				clientSocket.Connect(txtPrimaryNTP.Text, Convert.ToInt16(txtPort.Text));
+				// An empty or non-numeric port lands in the catch and is reported as a failed connection.
+				clientSocket.Connect(txtPrimaryNTP.Text, Convert.ToInt32(txtPort.Text));
 				blnConnect = true;
 			}
 			catch
 			{
 				blnConnect = false;
+				clientSocket.Close();
 				MessageBox.Show("Failed to connect to " + Convert.ToString(txtPrimaryNTP.Text));
 			}
 
@@ -393,19 +393,19 @@ namespace mTimeSync
 				try
 				{
 					NetworkStream netStream=clientSocket.GetStream();
-					// Read Time stream
-					netStream.Read(byteTime, 0, Convert.ToInt16(64));
+					// Read Time stream, which may come in parts, until the server closes or 64 bytes are in
+					int intRead = 0, intCount;
+					while (intRead < 64 && (intCount = netStream.Read(byteTime, intRead, 64 - intRead)) > 0)
+						intRead += intCount;
 									
-					// All 64 bytes are decoded, so a shorter reply is followed by zero characters
-					// from the untouched buffer.
-					stNTP=System.Text.Encoding.ASCII.GetString(byteTime,0,64);
+					stNTP=System.Text.Encoding.ASCII.GetString(byteTime,0,intRead);
 									
-					// Close is skipped when the read throws or when the connect fails.
 					clientSocket.Close();
 					MessageBox.Show("NTP stream: '" + stNTP + "'");
 				}
 				catch
 				{
+					clientSocket.Close();
 					MessageBox.Show("Failed to read NTP stream.");
 				}
 			}
