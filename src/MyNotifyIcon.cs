@@ -76,7 +76,7 @@ namespace mTimeSync
         /// </summary>
         public void Add()
         {
-            IntPtr hIcon = new IntPtr(0);
+            IntPtr hIcon = IntPtr.Zero;
             string path = System.Reflection.Assembly.
                 GetExecutingAssembly().GetModules()[0].FullyQualifiedName;
             // Takes the first icon stored in the running module's file. If none is extracted,

@@ -415,7 +415,7 @@ namespace mTimeSync
             // Check for command-line arguments
             if (stArgArray.Length > 0)
             {
-                stArg = stArgArray[0].ToString();
+                stArg = stArgArray[0];
             }
 
 			Application.Run(new frmMain(stArg));
@@ -615,9 +615,9 @@ namespace mTimeSync
 
         private void Timer_Tick(object sender, System.EventArgs e)
         {
-            if (System.Convert.ToInt32(inCountdown) == 0)
+            if (inCountdown == 0)
             {
-                if (System.Convert.ToInt32(inRetry) <= System.Convert.ToInt32(inRetries))
+                if (inRetry <= inRetries)
                 {
                     if (txtLastSync.Text == "-")
                     {
@@ -727,7 +727,7 @@ namespace mTimeSync
                     string stFormatCharHolder = "";
                     string stFormatHolder = "";
                     string stDateHolder = "";
-                    int len = (int)this.stPrimaryFormat.Length;
+                    int len = this.stPrimaryFormat.Length;
                     int inIndex = 0;
                     
                     for (inIndex = 0; inIndex != len; inIndex++)
@@ -751,7 +751,7 @@ namespace mTimeSync
                     a_systemTime.wHour = Convert.ToUInt16(dtDate.Hour);
                     a_systemTime.wMinute = Convert.ToUInt16(dtDate.Minute);
                     a_systemTime.wSecond = Convert.ToUInt16(dtDate.Second);
-                    a_systemTime.wMilliseconds = Convert.ToUInt16(0);
+                    a_systemTime.wMilliseconds = 0;
 
                     SetSystemTime(ref a_systemTime);
                     txtLastSync.Text = System.Convert.ToString(System.DateTime.Now);

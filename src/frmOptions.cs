@@ -384,7 +384,7 @@ namespace mTimeSync
 			{
 				blnConnect = false;
 				clientSocket.Close();
-				MessageBox.Show("Failed to connect to " + Convert.ToString(txtPrimaryNTP.Text));
+				MessageBox.Show("Failed to connect to " + txtPrimaryNTP.Text);
 			}
 
 			// Read the stream
