@@ -72,7 +72,7 @@ namespace mTimeSync
         }
 
         /// <summary>
-        /// Add to notification area, hit with the icon.
+        /// Adds the icon to the notification area.
         /// </summary>
         public void Add()
         {

@@ -195,10 +195,8 @@ namespace mTimeSync
             uint uiType = REG_DWORD;
             RegQueryValueEx(hKey, stValue, 0, ref uiType, cValue, ref iLength);
 
-            int iValue = Convert.ToInt32(cValue[0]);
-
             //return value
-            return iValue;
+            return Convert.ToInt32(cValue[0]);
         }
 
     }

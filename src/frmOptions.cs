@@ -269,11 +269,10 @@ namespace mTimeSync
 
 		private void frmOptions_Closed(object sender, System.EventArgs e)
 		{
-			uint ulKey = 0;
 			string stInput;
 			bool blnSaved = true;
 
-			ulKey = myRegistry.OpenKey("HKLM", stAppKey);
+			uint ulKey = myRegistry.OpenKey("HKLM", stAppKey);
 			if(ulKey != 0)
 			{
 				myRegistry.WriteString(ulKey, "Primary", "REG_SZ", txtPrimaryNTP.Text);
@@ -337,9 +336,7 @@ namespace mTimeSync
 
 		private void frmOptions_Load(object sender, System.EventArgs e)
 		{
-			uint ulKey = 0;
-
-			ulKey = myRegistry.OpenKey("HKLM", stAppKey);
+			uint ulKey = myRegistry.OpenKey("HKLM", stAppKey);
 			if(ulKey != 0)
 			{
 				// Values are read back as DWORDs even though Closed writes them through
