@@ -701,7 +701,7 @@ namespace mTimeSync
                     // Read from time server, whose reply may come in parts, until it closes or 64 bytes are in
                     NetworkStream tcps = tcpc.GetStream();
                     int inRead = 0, inCount;
-                    while (inRead < 64 && (inCount = tcps.Read(szRead, inRead, 64 - inRead)) > 0)
+                    while (inRead < szRead.Length && (inCount = tcps.Read(szRead, inRead, szRead.Length - inRead)) > 0)
                         inRead += inCount;
                     stDate = System.Text.Encoding.ASCII.GetString(szRead, 0, inRead);
                     tcpc.Close();

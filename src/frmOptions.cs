@@ -392,7 +392,7 @@ namespace mTimeSync
 					NetworkStream netStream=clientSocket.GetStream();
 					// Read Time stream, which may come in parts, until the server closes or 64 bytes are in
 					int intRead = 0, intCount;
-					while (intRead < 64 && (intCount = netStream.Read(byteTime, intRead, 64 - intRead)) > 0)
+					while (intRead < byteTime.Length && (intCount = netStream.Read(byteTime, intRead, byteTime.Length - intRead)) > 0)
 						intRead += intCount;
 									
 					stNTP=System.Text.Encoding.ASCII.GetString(byteTime,0,intRead);
